@@ -80,7 +80,7 @@ namespace BrataTor
                 // Only phonebooks that are enabled and currently in the Disabled state are queued,
                 // so a book already marked Updated, Syncing, Paused or Aborted is never queued
                 // twice by later ticks.
-                if (!pb.Enabled || pb.State != SQLPhonebookState.Disabled) continue;
+                if (!pb.Enabled || pb.State != (int)SQLPhonebookState.Disabled) continue;
                 if (!Program.PBX.SyncEnabled) continue;
 
                 // SyncPeriod is counted in hours: with SyncPeriod 2, a book whose last sync was
@@ -89,14 +89,14 @@ namespace BrataTor
                 {
                     // The state is set before enqueueing so the next one-second tick skips this
                     // book even if the queue has not picked it up yet.
-                    Program.SQL.SetPhonebookState(pb.RowID, SQLPhonebookState.Updated);
+                    Program.SQL.SetPhonebookState(pb.RowID, (int)SQLPhonebookState.Updated);
                     Program.EnqueueSync(pb.RowID);
                 }
             }
 
             const string MutexName = "RaldaLia";
             string currentUserAccount = WindowsIdentity.GetCurrent().Name.ToString();
-            currentUserAccount = currentUserAccount.Split('\\')[1];
+            currentUserAccount = currentUserAccount.Substring(currentUserAccount.LastIndexOf('\\') + 1);
             currentUserAccount += MutexName;
             bool first;
 
