@@ -197,8 +197,8 @@ namespace BrataTor
         }
         /// <summary>
         /// Fetches contacts page by page, 100 at a time. A null or empty book ID means all contacts
-        /// on the server. On any error it logs the error and returns an empty list, so callers
-        /// cannot tell a failure from an empty book.
+        /// on the server. On any error it logs the error and returns null, so callers can tell a
+        /// failure from an empty book.
         /// </summary>
         public List<PBXContact> GetContacts(string bookID)
         {
@@ -261,7 +261,7 @@ namespace BrataTor
                     else
                     {
                         // One page missing its result throws away all pages already collected.
-                        return new List<PBXContact>();
+                        return null;
                     }
                 } while (total > start);
 
@@ -277,7 +277,7 @@ namespace BrataTor
             {
                 Log.Error("couldn't get contacts, exception: {0}", ex.ToString());
             }
-            return new List<PBXContact>();
+            return null;
         }
         /// <summary>
         /// Creates an external contact in the contact's phonebook. It returns the new ID, null when

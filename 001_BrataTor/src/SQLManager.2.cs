@@ -604,6 +604,8 @@ namespace BrataTor
                 {
                     // Create contact
                     pbxID = Program.PBX.CreateContact(PBXContactFromSQL(pbxPhonebookID, contact));
+                    // CreateContact makes an "external" contact, the type that erase and detach delete.
+                    if (pbxID != null && pbxID != "") contact.PbxType = "external";
 
                     command = connection.CreateCommand();
                     command.CommandText = @"INSERT INTO contacts (phonebook_rowid, pbx_id, datev_id, pbx_name, datev_name, pbx_type, pbx_email, pbx_extension, pbx_phone, pbx_office, pbx_home, pbx_home_mobile, pbx_fax, pbx_mobile, pbx_address, pbx_name_prefix, pbx_hash, pbx_country, pbx_date_birth, pbx_postal_code, pbx_city, pbx_province, pbx_note) VALUES (:phonebook_rowid, :pbx_id, :datev_id, :pbx_name, :datev_name, :pbx_type, :pbx_email, :pbx_extension, :pbx_phone, :pbx_office, :pbx_home, :pbx_home_mobile, :pbx_fax, :pbx_mobile, :pbx_address, :pbx_name_prefix, :pbx_hash, :pbx_country, :pbx_date_birth, :pbx_postal_code, :pbx_city, :pbx_province, :pbx_note)";
@@ -787,6 +789,8 @@ namespace BrataTor
                 }
 
                 SyncStatus(phonebookRowID, "Verarbeitung 0%");
+                // A failed read of the phone system's contacts (null) must not count as an empty book.
+                if (pbxContacts == null) throw new InvalidOperationException("couldn't get pbx contacts");
 
                 Dictionary<String, PBXContact> pbxContactDict = new Dictionary<string, PBXContact>();
                 foreach (PBXContact pbxContact in pbxContacts)
