@@ -74,6 +74,7 @@ namespace RaldaLia
             try
             {
                 this.contactsList_Persons.LoadContacts_Persons(true);
+                Log.Information("{0} persons loaded", this.contactsList_Persons.Count);
             }
             catch (Exception ex)
             {
@@ -83,6 +84,7 @@ namespace RaldaLia
             try
             {
                 this.contactsList_Institutions.LoadContacts_Institutions(true);
+                Log.Information("{0} institutions loaded", this.contactsList_Institutions.Count);
             }
             catch (Exception ex)
             {

@@ -3,11 +3,6 @@ using System;
 namespace RaldaLia
 {
     /// <summary>
-    /// Delegate for OnCall
-    /// </summary>
-    public delegate void OnCallHandler(CallData objDropData);    
-
-    /// <summary>
     /// enum for MEDIUM_PHONE, EMAIL, INTERNET, SONSTIGE and Fax
     /// </summary>
     public enum Medium

@@ -171,6 +171,9 @@ namespace RaldaLia
 				{
 					string extension = "";
 					object val = config.GetValue("user");
+					// Closed so that the next pass reads the value anew (Mono's registry keeps an
+					// open key's values as first read).
+					config.Close();
 
 					try
 					{
