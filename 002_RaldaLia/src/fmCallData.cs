@@ -1164,9 +1164,8 @@ namespace RaldaLia
                 theContactURL = GetAvatarURL_PbxUser(theContactURL, callData.DatevPhoneNumber);
                 Log.Information("Getting avatar from '{0}'", theContactURL);
                 System.Drawing.Image img = LoadAvatar(theContactURL);
-                // DrawAvatar ignores a null image, so the current picture and its outline stay as
-                // they are.
-                DrawAvatar(img);
+                // Without a picture from the server, the default one is drawn with the outline.
+                DrawAvatar(img ?? pbAvatar_user.ErrorImage);
             }
             else
             {
