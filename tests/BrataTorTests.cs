@@ -106,6 +106,36 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void TheTimerStartsThePhoneClientOnlyWhileItsMutexIsMissing()
+        {
+            using (BrataTorSetup setup = new BrataTorSetup())
+            {
+                string marker = Path.Combine(setup.AppData, "started");
+                string client = Path.Combine(setup.AppData, "client.sh");
+                File.WriteAllText(client, "#!/bin/sh\necho x >> " + marker + "\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + client).WaitForExit();
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Talrira\CTIConnect\Settings"))
+                    key.SetValue("TalriraDatevCTI_Path", client);
+                Program.PBX = new PBXManager();
+                Program.SQL = new SQLManager();
+                Window window = new Window();
+                MethodInfo tick = typeof(Window).GetMethod("OnSyncTimer", BindingFlags.NonPublic | BindingFlags.Instance);
+
+                string user = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+                using (new Mutex(false, (user.Substring(user.LastIndexOf('\\') + 1) + "RaldaLia").ToUpper()))
+                {
+                    tick.Invoke(window, new object[] { null, EventArgs.Empty });
+                    Thread.Sleep(1000);
+                    Assert.False(File.Exists(marker), "started although the client's mutex exists");
+                }
+                tick.Invoke(window, new object[] { null, EventArgs.Empty });
+                for (int i = 0; i < 50 && !File.Exists(marker); i++) Thread.Sleep(100);
+                Assert.True(File.Exists(marker), "not started although the client's mutex is missing");
+                window.Dispose();
+            }
+        }
+
         static T Find<T>(Form form, string name) where T : Control
         {
             return (T)form.Controls.Find(name, true).Single();
