@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Datev.Sdd.Data.ClientPlugIn;
@@ -26,10 +27,10 @@ namespace Tests
 
         public void Do(Action a) { Form.Invoke(a); }
 
-        /// <summary>A call from the far end on the open line, through TAPI's events to its popup.</summary>
-        public CallData Ring(string number, string name)
+        /// <summary>A call from the far end (or, outbound, dialled on the handset) on the open line, through TAPI's events to its popup.</summary>
+        public CallData Ring(string number, string name, CallOrigins origin = CallOrigins.Inbound)
         {
-            TapiCall call = BL.CurTapiLine.Offer(CallOrigins.Inbound, number, name);
+            TapiCall call = BL.CurTapiLine.Offer(origin, number, name);
             Assert.True(WaitFor(() => Run(() => BL.GetCallData(call.Id) != null && BL.GetCallData(call.Id).Form.Visible)));
             return Run(() => BL.GetCallData(call.Id));
         }
@@ -49,6 +50,12 @@ namespace Tests
         {
             using (SQLiteCallHistMngr hist = new SQLiteCallHistMngr())
                 return hist.ReadCallHistObj(cd.DatevCallID);
+        }
+
+        /// <summary>Raises a control's event as Windows Forms does, through its protected On... method.</summary>
+        static void Raise(Control control, string on, EventArgs e)
+        {
+            control.GetType().GetMethod(on, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e.GetType() }, null).Invoke(control, new object[] { e });
         }
 
         [Theory]
@@ -144,6 +151,101 @@ namespace Tests
                     // TAPI was started anew: the line opened before is closed.
                     Assert.False(before.IsOpen);
                 });
+            }
+        }
+
+        [Fact]
+        public void TypedLettersListContactsChoosingOneMakesItTheCallsContactEscapeGoesBackAndNothingFallsBackToTapi()
+        {
+            using (TapiCallApp app = new TapiCallApp())
+            using (DatevSpy spy = new DatevSpy())
+            {
+                Assert.True(RaldaLiaApp.WaitFor(() => RaldaLiaApp.Active(app.BL.ClsIDDATEV) != null));
+                CallData cd = app.Ring("0401112277", "Hans Fremd");
+                app.Do(() =>
+                {
+                    ComboBox name = TapiCallApp.Find<ComboBox>(cd.Form, "cmbClientName");
+                    ListBox list = TapiCallApp.Find<ListBox>(cd.Form, "lbClientsNames");
+                    Action<string> type = text => { name.Text = text; Raise(name, "OnTextUpdate", EventArgs.Empty); };
+                    // Two letters list nothing; three list the matching persons and institutions by name.
+                    type("Mu");
+                    Assert.Empty(list.Items);
+                    type("must");
+                    Assert.True(list.Visible);
+                    Assert.Equal(new[] { "Erika Mustermann", "Finanzamt Musterstadt" }, list.Items.Cast<CtiListItem>().Select(c => c.Name));
+                    list.SelectedIndex = 1;
+                    Raise(list, "OnKeyDown", new KeyEventArgs(Keys.Return));
+                    Assert.Equal(new object[] { "I-1001", "Finanzamt Musterstadt", "DATEV_Institutionen", true, false },
+                        new object[] { cd.DatevClientID, cd.DatevClientName, cd.DatevDataSource, cd.NeedDatevCallEvents, list.Visible });
+
+                    // Escape drops what was typed and shows the chosen contact again.
+                    type("kran");
+                    Raise(name, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+                    Assert.Equal(new object[] { "Finanzamt Musterstadt", false, "I-1001" }, new object[] { name.Text, list.Visible, cd.DatevClientID });
+
+                    // Another choice changes the call's addressee.
+                    type("must");
+                    list.SelectedIndex = 0;
+                    Raise(list, "OnKeyDown", new KeyEventArgs(Keys.Return));
+                    Assert.Equal("P-2001", cd.DatevClientID);
+
+                    // Choosing with nothing selected falls back to the caller's TAPI data.
+                    type("xyz");
+                    Raise(list, "OnClick", EventArgs.Empty);
+                    Assert.Equal(new object[] { "", "Hans Fremd", "0401112277", false, "Hans Fremd" },
+                        new object[] { cd.DatevClientID, cd.DatevClientName, cd.DatevPhoneNumber, cd.NeedDatevCallEvents, name.Text });
+                });
+                // The unknown caller got no DATEV call; choosing the contact told DATEV of it.
+                Assert.True(RaldaLiaApp.WaitFor(() => spy.Has("NewCall", cd.DatevCallID, ENUM_CALLSTATE.eCSOffered)));
+                Assert.True(spy.Has("CallAdressatChanged", cd.DatevCallID, ENUM_CALLSTATE.eCSOffered));
+                app.Do(() => app.BL.TapiCall_Drop(cd.TapiCallData));
+            }
+        }
+
+        [Fact]
+        public void ANoteIsSavedToDatevAndTheHistoryThreeSecondsAfterTheLastKey()
+        {
+            using (TapiCallApp app = new TapiCallApp())
+            using (DatevSpy spy = new DatevSpy())
+            {
+                Assert.True(RaldaLiaApp.WaitFor(() => RaldaLiaApp.Active(app.BL.ClsIDDATEV) != null));
+                CallData cd = app.Ring("0301234567", "");
+                app.Do(() =>
+                {
+                    TapiCallApp.Find<CheckBox>(cd.Form, "btnShowNote").Checked = true;
+                    TextBox note = TapiCallApp.Find<TextBox>(cd.Form, "txtCallNote");
+                    note.Text = "Rückruf morgen";
+                    Raise(note, "OnKeyUp", new KeyEventArgs(Keys.N));
+                });
+                Thread.Sleep(2000);
+                Assert.NotEqual("Rückruf morgen", History(cd).NOTE);
+                Assert.True(RaldaLiaApp.WaitFor(() => History(cd).NOTE == "Rückruf morgen", 3000));
+                // Only the note sends DATEV a state change while the call still rings.
+                Assert.True(RaldaLiaApp.WaitFor(() => spy.Has("CallStateChanged", cd.DatevCallID, ENUM_CALLSTATE.eCSOffered)));
+                app.Do(() => app.BL.TapiCall_Drop(cd.TapiCallData));
+            }
+        }
+
+        [Fact]
+        public void ACallPlacedOnThePhoneOpensAnOutgoingPopup()
+        {
+            using (TapiCallApp app = new TapiCallApp())
+            {
+                CallData cd = app.Ring("0401112288", "", CallOrigins.Outbound);
+                app.Do(() =>
+                {
+                    Assert.Equal(ENUM_DIRECTION.eDirOutgoing, cd.DatevDirection);
+                    Assert.Equal("Abgehend", cd.Form.Text);
+                    Assert.Equal("0401112288", TapiCallApp.Find<TextBox>(cd.Form, "txtPhoneNumber").Text);
+                    Assert.True(TapiCallApp.Find<TextBox>(cd.Form, "txtClientName").Visible);
+                    Assert.False(TapiCallApp.Find<ComboBox>(cd.Form, "cmbClientName").Visible);
+                });
+                SQLiteCallHist hist = History(cd);
+                Assert.Equal(new object[] { "0401112288", ENUM_DIRECTION.eDirOutgoing }, new object[] { hist.PHONE_NUM, hist.DIRECTION });
+
+                // The far end hangs up before answering: the popup follows the call and closes.
+                cd.TapiCallData.Drop();
+                Assert.True(app.Closed(cd));
             }
         }
     }

@@ -1020,6 +1020,7 @@ namespace RaldaLia
                         if (callData.NeedDatevCallEvents)
                         {
                             m_bl.datevNotifyImpl.NewCall(callData.DatevCallData);
+                            isDatevCallEventsStarted = true;
                         }
                     }
 
