@@ -72,8 +72,13 @@ namespace Tests
         {
             // The registry poll runs for the life of the process; the test host outlives the form.
             ((Thread)typeof(fmRaldaLia).GetField("registryThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form)).Abort();
+            // Popups still open are closed while their BL lives, as a user would before Exit.
             if (!Form.IsDisposed)
-                Form.Invoke(new Action(Form.Close));
+                Form.Invoke(new Action(() =>
+                {
+                    foreach (fmCallData popup in Application.OpenForms.OfType<fmCallData>().ToList()) popup.Close();
+                    Form.Close();
+                }));
             ui.Join(10000);
         }
 
