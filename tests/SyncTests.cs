@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using BrataTor;
 using PbxStandIn;
 using Xunit;
@@ -12,29 +10,22 @@ namespace Tests
 {
     /// <summary>
     /// Program's statics set up as Main does, against an in-process PBX stand-in with books "1" and
-    /// "2", a fresh database under a temporary AppData and DATEV data from a temporary folder. The
-    /// PBX settings in the registry are put back on Dispose.
+    /// "2", and BrataTorSetup's fresh AppData, which holds the test's own DATEV data too. The settings
+    /// in the registry are put back on Dispose.
     /// </summary>
     public class SyncSetup : IDisposable
     {
         public readonly PbxServer Server;
         public readonly string DataDir;
-        private readonly PBXManager saved = new PBXManager();
-        private readonly string oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        private readonly string oldData = Environment.GetEnvironmentVariable("DATEV_DATA_DIR");
+        private readonly BrataTorSetup setup = new BrataTorSetup();
 
         public SyncSetup()
         {
-            DataDir = Path.Combine(Path.GetTempPath(), "synctest-" + Guid.NewGuid().ToString("N"));
-            // Main creates the program's folder under AppData.
-            Directory.CreateDirectory(Path.Combine(DataDir, "Talrira", "DatevIntegration"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DataDir);
+            // The DATEV data is the test's own, in the temporary AppData folder.
+            DataDir = setup.AppData;
             Environment.SetEnvironmentVariable("DATEV_DATA_DIR", DataDir);
 
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = BrataTorSetup.FreePort();
             Server = new PbxServer("admin", "secret", new[] { new PbxBook("1", "Kunden", "1"), new PbxBook("2", "Firmen", "1") });
             Server.Start(port);
 
@@ -56,12 +47,7 @@ namespace Tests
         {
             Program.Window.Dispose();
             Server.Stop();
-            Program.PBX.Host = saved.Host;
-            Program.PBX.User = saved.User;
-            Program.PBX.Pass = saved.Pass;
-            Program.PBX.UseHttp = saved.UseHttp;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfig);
-            Environment.SetEnvironmentVariable("DATEV_DATA_DIR", oldData);
+            setup.Dispose();
             Directory.Delete(DataDir, true);
         }
 
