@@ -80,6 +80,23 @@ namespace Tests
         }
 
         [Fact]
+        public void ACallDialledOnThePhoneAfterADialFromDatevKeepsItsOwnIdAndHistoryRow()
+        {
+            DatevCallData request = new DatevCallData { CallID = "", CalledNumber = "0301234567", Adressatenname = "Erika Mustermann" };
+            ((IDatevCtiControl)adapter).Dial(request);
+            Call(c => c.DatevCallID == request.CallID);
+
+            TapiCall call = app.BL.CurTapiLine.Offer(CallOrigins.Outbound, "0405550000", "");
+            CallData cd = Call(c => c.TapiCallID == call.Id);
+            Assert.NotEqual(request.CallID, cd.DatevCallID);
+            using (SQLiteCallHistMngr hist = new SQLiteCallHistMngr())
+            {
+                Assert.Equal("0301234567", hist.ReadCallHistObj(request.CallID).PHONE_NUM);
+                Assert.Equal("0405550000", hist.ReadCallHistObj(cd.DatevCallID).PHONE_NUM);
+            }
+        }
+
+        [Fact]
         public void DialWithARingingCallsIdAnswersItAndDropEndsIt()
         {
             TapiCall call = app.BL.CurTapiLine.Offer(CallOrigins.Inbound, "0301234567", "");

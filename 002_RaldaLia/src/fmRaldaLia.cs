@@ -786,12 +786,12 @@ namespace RaldaLia
 					CallData fd = new CallData(true);
 					fd.ActiveCallDataState = RaldaLia.CallData.ActiveCallDataStateType.OFFERED;
 					fd.TapiCallData = e.Call;
-					// Attaches the data of the most recent OnMakeNewOutgoingCall request. The
-					// field is not reset afterwards, so any later outbound call gets that same
-					// data.
-					if (lastDatevCallData != null)
+					// Attaches the data of the most recent OnMakeNewOutgoingCall request, once and
+					// only to a call to the number it asked for; other calls keep their own record.
+					if (lastDatevCallData != null && m_bl.CorrectPhoneNum(lastDatevCallData.CalledNumber) == m_bl.CorrectPhoneNum(clientPhone))
 					{
 						fd.DatevCallData = lastDatevCallData;
+						lastDatevCallData = null;
 					}
 					fd.DatevDirection = DatevCtiBuddyLib.ENUM_DIRECTION.eDirOutgoing;
 					fd.DatevCallState = DatevCtiBuddyLib.ENUM_CALLSTATE.eCSOffered;
