@@ -86,13 +86,13 @@ namespace Tests
             ((IDatevCtiControl)adapter).Dial(request);
             Call(c => c.DatevCallID == request.CallID);
 
-            TapiCall call = app.BL.CurTapiLine.Offer(CallOrigins.Outbound, "0405550000", "");
+            TapiCall call = app.BL.CurTapiLine.Offer(CallOrigins.Outbound, "0301234567", "");
             CallData cd = Call(c => c.TapiCallID == call.Id);
             Assert.NotEqual(request.CallID, cd.DatevCallID);
             using (SQLiteCallHistMngr hist = new SQLiteCallHistMngr())
             {
                 Assert.Equal("0301234567", hist.ReadCallHistObj(request.CallID).PHONE_NUM);
-                Assert.Equal("0405550000", hist.ReadCallHistObj(cd.DatevCallID).PHONE_NUM);
+                Assert.Equal("0301234567", hist.ReadCallHistObj(cd.DatevCallID).PHONE_NUM);
             }
         }
 

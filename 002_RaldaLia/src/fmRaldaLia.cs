@@ -20,7 +20,8 @@ namespace RaldaLia
 		private System.Threading.Thread registryThread;
 
 		/// <summary>
-		/// Set only in OnMakeNewOutgoingCall; read when TAPI reports the resulting outbound call.
+		/// Set only in OnMakeNewOutgoingCall when its call could not be placed; read when TAPI
+		/// reports an outbound call to that number.
 		/// </summary>
 		private DatevCallData lastDatevCallData;
 
@@ -875,8 +876,11 @@ namespace RaldaLia
 				lastDatevCallData = cd.DatevCallData;
 
 				// The TAPI call is attached before the window is built, so the new fmCallData
-				// receives it.
+				// receives it. DATEV's record is held for a later outbound call only when no
+				// call could be placed here.
 				cd.TapiCallData = m_bl.CurTapiAddress_MakeCall(cd.DatevPhoneNumber);
+				if (cd.TapiCallData != null)
+					lastDatevCallData = null;
 				fmCallData f = new fmCallData(m_bl, cd);
 				f.Show();
 
