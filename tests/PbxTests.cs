@@ -1,5 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using BrataTor;
 using Xunit;
 
@@ -23,6 +28,31 @@ namespace Tests
                 Assert.Equal(230, Program.PBX.GetContacts(null).Count);
                 // A book the PBX doesn't know is a failure, not an empty book.
                 Assert.Null(Program.PBX.GetContacts("3"));
+            }
+        }
+
+        [Fact]
+        public void APageWithoutRecordsBeforeTheTotalIsAFailedRead()
+        {
+            using (new BrataTorSetup())
+            {
+                // A PBX whose every page is empty while it reports five contacts.
+                int port = BrataTorSetup.FreePort();
+                HttpListener listener = new HttpListener();
+                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                listener.Start();
+                new Thread(() =>
+                {
+                    byte[] page = Encoding.UTF8.GetBytes("{\"type\":\"success\",\"result\":{\"records\":[],\"total\":5}}");
+                    try { while (true) { HttpListenerContext context = listener.GetContext(); context.Response.OutputStream.Write(page, 0, page.Length); context.Response.Close(); } }
+                    catch (Exception) { }
+                }) { IsBackground = true }.Start();
+
+                PBXManager pbx = new PBXManager { Host = "127.0.0.1:" + port, UseHttp = true };
+                Task<List<PBXContact>> read = Task.Run(() => pbx.GetContacts("1"));
+                Assert.True(read.Wait(10000), "GetContacts asks for the same page again and again");
+                Assert.Null(read.Result);
+                listener.Close();
             }
         }
 

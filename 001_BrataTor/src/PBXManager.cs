@@ -253,10 +253,12 @@ namespace BrataTor
 
                         // Moving forward by the count actually received, rather than by the page
                         // size, keeps short pages from skipping records. A page with no records
-                        // while the total is still higher would repeat the same request forever.
+                        // while the total is still higher is a failed read, as it would otherwise
+                        // repeat the same request forever.
                         start += contacts.Result.Records.Count;
 
                         total = contacts.Result.Total;
+                        if (contacts.Result.Records.Count == 0 && total > start) return null;
                     }
                     else
                     {
