@@ -142,6 +142,29 @@ namespace Tests
         }
 
         [Fact]
+        public void ADetachedContactIsDeletedFromThePbxOnce()
+        {
+            using (SyncSetup setup = new SyncSetup())
+            {
+                setup.WritePersons(new[] { "P1", "Anna Alt", "030 111", "anna@example.org", "Weg 1" });
+                SQLPhonebook row = setup.EnablePersons();
+                Program.SyncPhonebook(row.RowID);
+                // Moved to the other book on the PBX, so book 1 no longer holds it.
+                setup.Server.ModifyContact(setup.Server.GetContacts("1").Single()["id"], new Dictionary<string, string> { { "phonebook_id", "2" } });
+
+                // The stand-in prints each request it handles.
+                StringWriter requests = new StringWriter();
+                TextWriter console = Console.Out;
+                Console.SetOut(requests);
+                try { Program.SyncPhonebook(row.RowID); }
+                finally { Console.SetOut(console); }
+                Assert.Single(requests.ToString().Split('\n'), line => line.Contains(" DELETE "));
+                Assert.Empty(setup.Server.GetContacts(null));
+                Assert.Equal("ok", Program.SQL.GetPhonebooks().First(pb => pb.RowID == row.RowID).Status);
+            }
+        }
+
+        [Fact]
         public void MergeTakesDatevFieldsAndKeepsThePbxOwnedOnes()
         {
             using (SyncSetup setup = new SyncSetup())

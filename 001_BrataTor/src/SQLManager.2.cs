@@ -904,7 +904,6 @@ namespace BrataTor
                         else if(c.PbxID != null && c.PbxID != "" && !pbxContactDict.ContainsKey(c.PbxID))
                         {
                             Serilog.Log.Debug("contact '{0}' ({1}) has been detached", c.DatevName, c.DatevID);
-                            Program.PBX.DeleteContact(PBXContactFromSQL(phonebook.PbxID, c));
                             detachContacts.Add(c);
                         }
                         else
