@@ -58,5 +58,16 @@ namespace Tests
             Assert.Empty(new DatevXML(institutions).ParseContacts(DatevContact.ContractIdentifierPerson));
             Assert.Empty(new DatevXML(persons).ParseContacts(DatevContact.ContractIdentifierOrganization));
         }
+
+        [Fact]
+        public void ADeclarationOrCommentBeforeTheRootIsNoRoot()
+        {
+            foreach (string bookID in new[] { DatevContact.ContractIdentifierOrganization, DatevContact.ContractIdentifierPerson })
+            {
+                XmlDocument document = new XmlDocument();
+                document.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<!-- DATEV -->\n" + File.ReadAllText(Path.Combine(BrataTorSetup.DatevData, bookID + ".xml")));
+                Assert.Equal(2, new DatevXML(document).ParseContacts(bookID).Count);
+            }
+        }
     }
 }

@@ -306,7 +306,7 @@ namespace BrataTor
             List<DatevContact> contacts = new List<DatevContact>();
             if (contactType == DatevContactType.Organization)
             {
-                XmlNode root = Document.ChildNodes.Item(0);
+                XmlNode root = Document.DocumentElement;
                 if (root.Name != "INSTITUTION") { Log.Error("current root element is {0}, must be 'INSTITUTION'", root.Name); return new List<DatevContact>(); }
                 root = root["InstitutionDetails"];
                 if (root != null)
@@ -329,7 +329,7 @@ namespace BrataTor
             }
             else if (contactType == DatevContactType.Person)
             {
-                XmlNode root = Document.ChildNodes.Item(0);
+                XmlNode root = Document.DocumentElement;
                 if (root.Name != "Browse") { Log.Error("current root element is {0}, must be 'Browse'", root.Name); return new List<DatevContact>(); }
                 root = root["KontaktDetails"];
                 if (root != null)
