@@ -31,7 +31,7 @@ namespace Tests
         {
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SettingsKey))
                 foreach (string name in key.GetValueNames()) savedValues[name] = key.GetValue(name);
-            // Main creates the program's folder under AppData; SQLManager expects it.
+            // Main creates the program's folder under AppData, as SQLManager does.
             Directory.CreateDirectory(Path.Combine(AppData, "Talrira", "DatevIntegration"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
             Environment.SetEnvironmentVariable("DATEV_DATA_DIR", DatevData);
@@ -133,6 +133,17 @@ namespace Tests
                 for (int i = 0; i < 50 && !File.Exists(marker); i++) Thread.Sleep(100);
                 Assert.True(File.Exists(marker), "not started although the client's mutex is missing");
                 window.Dispose();
+            }
+        }
+
+        [Fact]
+        public void TheDatabaseFolderIsCreatedOnAFirstRun()
+        {
+            using (BrataTorSetup setup = new BrataTorSetup())
+            {
+                Directory.Delete(Path.Combine(setup.AppData, "Talrira"), true);
+                new SQLManager();
+                Assert.True(File.Exists(Path.Combine(setup.AppData, "Talrira", "DatevIntegration", "contact_sync.sqlite")));
             }
         }
 

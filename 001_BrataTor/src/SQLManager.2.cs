@@ -43,6 +43,8 @@ namespace BrataTor
             Directory.CreateDirectory(Path.GetDirectoryName(homePathBuffer.ToString()));
             homePathBuffer.Append("DatevIntegration\\");
             this.homePath = homePathBuffer.ToString();
+            // The database's own folder, on a first run where it is missing.
+            Directory.CreateDirectory(Path.GetDirectoryName(this.homePath));
 
             host = "";
             hostBase64 = "";
