@@ -147,6 +147,18 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void ThePbxBooksAreCachedOncePerIdAndVanishedOnesDropped()
+        {
+            using (new BrataTorSetup())
+            {
+                SQLManager sql = new SQLManager();
+                sql.SetPbxPhonebooks(new List<PBXContactBook> { new PBXContactBook("1", "Kunden"), new PBXContactBook("2", "Firmen") });
+                sql.SetPbxPhonebooks(new List<PBXContactBook> { new PBXContactBook(null, "Ohne"), new PBXContactBook("", "Leer"), new PBXContactBook("2", "Firmen"), new PBXContactBook("4", "Neu"), new PBXContactBook("4", "Neu 2") });
+                Assert.Equal(new[] { "2 Firmen", "4 Neu 2" }, sql.GetPbxPhonebooks().Select(b => b.ID + " " + b.Name));
+            }
+        }
+
         static T Find<T>(Form form, string name) where T : Control
         {
             return (T)form.Controls.Find(name, true).Single();

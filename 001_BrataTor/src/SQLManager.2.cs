@@ -310,9 +310,9 @@ namespace BrataTor
                 else markedIDs[phonebookID] = true;
             }
 
-            // This loop walks the original list, not the filtered dictionary. Entries with an
-            // empty ID or a duplicate ID are handled again here.
-            foreach (PBXContactBook localPhonebook in pbxPhonebooks)
+            // This loop walks the filtered dictionary, so entries with a null or empty ID are left
+            // out and a duplicate ID is stored once, with the later entry's name.
+            foreach (PBXContactBook localPhonebook in pbxPhonebooksDict.Values)
             {
                 command = connection.CreateCommand();
 
@@ -336,12 +336,19 @@ namespace BrataTor
             }
 
             // Any phonebook pointing at a vanished phone system book loses its pbx_id. This stops
-            // a later sync from writing into a book that no longer exists.
+            // a later sync from writing into a book that no longer exists. The vanished book's
+            // cached row goes too.
             foreach (String invalidID in invalidIDs)
             {
                 command = connection.CreateCommand();
                 command.CommandText = @"UPDATE phonebooks SET pbx_id = NULL WHERE pbx_id = :pbx_id AND pbx_host = :pbx_host";
                 command.Parameters.Add("pbx_id", DbType.String).Value = invalidID;
+                command.Parameters.Add("pbx_host", DbType.String).Value = host;
+                command.ExecuteNonQuery();
+
+                command = connection.CreateCommand();
+                command.CommandText = @"DELETE FROM pbx_phonebooks WHERE phonebook_id = :phonebook_id AND pbx_host = :pbx_host";
+                command.Parameters.Add("phonebook_id", DbType.String).Value = invalidID;
                 command.Parameters.Add("pbx_host", DbType.String).Value = host;
                 command.ExecuteNonQuery();
             }
