@@ -320,9 +320,10 @@ namespace BrataTor
                 // current host.
                 if (markedIDs.ContainsKey(localPhonebook.ID))
                 {
-                    command.CommandText = @"UPDATE pbx_phonebooks SET phonebook_name = :phonebook_name WHERE phonebook_id = :phonebook_id";
+                    command.CommandText = @"UPDATE pbx_phonebooks SET phonebook_name = :phonebook_name WHERE phonebook_id = :phonebook_id AND pbx_host = :pbx_host";
                     command.Parameters.Add("phonebook_id", DbType.String).Value = localPhonebook.ID;
                     command.Parameters.Add("phonebook_name", DbType.String).Value = localPhonebook.Name;
+                    command.Parameters.Add("pbx_host", DbType.String).Value = host;
                 }
                 else
                 {
