@@ -32,6 +32,18 @@ namespace Tests
         }
 
         [Fact]
+        public void GetContactsKeepsTheReceivedPhonebookId()
+        {
+            using (SyncSetup setup = new SyncSetup())
+            {
+                setup.Server.CreateContact(new Dictionary<string, string> { { "phonebook_id", "2" }, { "name", "Firma A" } });
+                PBXContact contact = Program.PBX.GetContacts("2").Single();
+                // The reply has no source id field.
+                Assert.Equal(new[] { "2", "" }, new[] { contact.PhonebookID, contact.SourceDBID });
+            }
+        }
+
+        [Fact]
         public void APageWithoutRecordsBeforeTheTotalIsAFailedRead()
         {
             using (new BrataTorSetup())

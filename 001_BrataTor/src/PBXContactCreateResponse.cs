@@ -78,8 +78,7 @@ namespace BrataTor
         public string PhonebookID { get; set; }
 
         /// <summary>
-        /// Property name differs from the JSON key "source_id". Normalize copies this value into
-        /// PhonebookID.
+        /// Property name differs from the JSON key "source_id".
         /// </summary>
         [DataMember(Name = "source_id")]
         public string SourceDBID { get; set; }
@@ -149,10 +148,8 @@ namespace BrataTor
             ID = (ID != null) ? ID : "";
             LastUpdate = (LastUpdate != null) ? LastUpdate : "";
             Name = (Name != null) ? Name : "";
-            // PhonebookID is not kept as received. When it is non-null it is replaced by
-            // SourceDBID, which may itself be null; a null PhonebookID becomes "". Reordering the
-            // lines so that SourceDBID is normalized first would change this result.
-            PhonebookID = (PhonebookID != null) ? SourceDBID : "";
+            PhonebookID = (PhonebookID != null) ? PhonebookID : "";
+            SourceDBID = (SourceDBID != null) ? SourceDBID : "";
             Email = (Email != null) ? Email : "";
             Extension = (Extension != null) ? Extension : "";
             Phone = (Phone != null) ? Phone : "";
