@@ -155,19 +155,18 @@ namespace BrataTor
             Log.Information("RAM: {0}/{1}", info.AvailablePhysicalMemory / 1024 / 1024, info.TotalPhysicalMemory / 1024 / 1024);
             Log.Information("ProcessName: {0}", System.Diagnostics.Process.GetCurrentProcess().ProcessName + ".exe");
             // font initialization
+            IntPtr fontPtr = IntPtr.Zero;
             try
             {
                 ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
 
                 PFC = new PrivateFontCollection();
                 byte[] fontData = Properties.Resources.talrira_icons;
-                IntPtr fontPtr = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(fontData.Length);
+                fontPtr = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(fontData.Length);
                 System.Runtime.InteropServices.Marshal.Copy(fontData, 0, fontPtr, fontData.Length);
+                // The collection reads the font from this memory, so it is freed only after the
+                // collection, when the window has closed.
                 PFC.AddMemoryFont(fontPtr, fontData.Length);
-                // Freeing this memory right after AddMemoryFont matches common practice for
-                // PrivateFontCollection, but the font must stay usable for the lifetime of the
-                // window.
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(fontPtr);
             }
             catch (Exception ex)
             {
@@ -213,6 +212,8 @@ namespace BrataTor
             {
                 Log.Warning("sync thread couldn't exit in time, data loss may happen");
             }
+            PFC.Dispose();
+            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(fontPtr);
         }
     }
 }
