@@ -44,7 +44,7 @@ namespace BrataTor
         }
         /// <summary>
         /// Handles at most one queued item per second, in the order they arrived. An exception in
-        /// one sync is logged and leaves the phonebook state at 1 rather than resetting it to 0.
+        /// one sync is logged and ends the row as failed: status "err", state back to 0.
         /// </summary>
         static void SyncThreadProc()
         {
@@ -73,6 +73,9 @@ namespace BrataTor
                     catch (Exception ex)
                     {
                         Log.Error("sync thread exception: {0}", ex.ToString());
+                        Window.settingsBox.OnSyncStatusAsync(item.RowID, "err");
+                        Window.settingsBox.SyncFinished(item.RowID);
+                        SQL.SetPhonebookState(item.RowID, 0);
                     }
                 }
                 Thread.Sleep(1000);
