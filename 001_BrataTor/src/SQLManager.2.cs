@@ -842,7 +842,7 @@ namespace BrataTor
                     phonebook.PbxHost = reader.GetValue(3) as String;
                     try { phonebook.Enabled = reader.GetBoolean(4); }
                     catch (Exception) { }
-                    try { phonebook.LastSync = reader.GetDateTime(5); }
+                    try { phonebook.LastSync = reader.GetDateTime(7); }
                     catch (Exception) { }
                 }
 
