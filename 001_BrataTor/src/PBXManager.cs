@@ -335,8 +335,8 @@ namespace BrataTor
             return "";
         }
         /// <summary>
-        /// Sends a PUT of all fields under the contact's existing ID. The response is logged but
-        /// not checked, so the contact's ID is returned even when the request failed.
+        /// Sends a PUT of all fields under the contact's existing ID. It returns the ID when the
+        /// server accepted the change, and null when it rejected it or the request failed.
         /// </summary>
         public string ModifyContact(PBXContact contact)
         {
@@ -371,17 +371,18 @@ namespace BrataTor
                 Log.Debug("executing pbx modify contact request");
                 var resp = client.Execute(request);
                 Log.Debug("pbx response: \n{0}", resp.Content);
+                if (resp.IsSuccessful) return contact.ID;
             }
             catch (Exception ex)
             {
                 Log.Error("couldn't modify remote contact, exception: {0}", ex.ToString());
             }
 
-            return contact.ID;
+            return null;
         }
         /// <summary>
-        /// Always returns true. Failures, including errors from the server, only show up in the
-        /// log.
+        /// Returns true when the server deleted the contact, and false when it answered with an
+        /// error or the request failed.
         /// </summary>
         public bool DeleteContact(PBXContact contact)
         {
@@ -396,13 +397,14 @@ namespace BrataTor
                 Log.Debug("executing pbx delete contact request");
                 var resp = client.Execute(request);
                 Log.Debug("pbx response: \n{0}", resp.Content);
+                return resp.IsSuccessful;
             }
             catch (Exception ex)
             {
                 Log.Error("couldn't delete remote contact, exception: {0}", ex.ToString());
             }
 
-            return true;
+            return false;
         }
     }
 }
