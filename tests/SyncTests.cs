@@ -62,7 +62,7 @@ namespace Tests
                 "<Kommunikation><Medium>2</Medium><Nummer>" + p[3] + "</Nummer></Kommunikation></Kommunikationen>" +
                 "<Anschriften><Anschrift><Adressart>STR</Adressart><StrassePostfach>" + p[4] + "</StrassePostfach><PLZ>10115</PLZ><Ort>Berlin</Ort><Nation>DE</Nation></Anschrift></Anschriften>" +
                 "</Kontakt></KontaktDetail>")) + "</KontaktDetails></Browse>";
-            // Written beside and moved in place, as an editor saves: DatevManager leaves the last read file open.
+            // Written beside and moved in place, as an editor saves.
             string file = Path.Combine(DataDir, DatevContact.ContractIdentifierPerson + ".xml");
             File.WriteAllText(file + ".new", xml);
             File.Delete(file);

@@ -75,7 +75,7 @@ namespace BrataTor
             catch (System.Exception ex) { Log.Error("couldn't request contacts xml, exception: {0}", ex.ToString()); }
             if (document == null) { Log.Error("couldn't get datev contacts xml for book {0}", bookID); return new List<DatevContact>(); }
             var xmlDoc = new XmlDocument();
-            try { xmlDoc.Load(document); }
+            try { using (document) xmlDoc.Load(document); }
             catch (System.Exception ex) { Log.Error("couldn't parse xml, exception: {0}", ex.ToString()); return new List<DatevContact>(); }
 
             var xmlParser = new DatevXML(xmlDoc);
