@@ -97,6 +97,7 @@ namespace BrataTor
             key.SetValue("usehttp", UseHttp ? 1 : 0);
             key.SetValue("syncperiod", SyncPeriod);
             key.SetValue("syncenabled", SyncEnabled ? 1 : 0);
+            key.Close();
         }
 
         /// <summary>
@@ -149,6 +150,7 @@ namespace BrataTor
             // This path is only read, never written by StoreSettings, so it must be set in the
             // registry some other way.
             MyCTIPath = key.GetValue("TalriraDatevCTI_Path", "") as string;
+            key.Close();
         }
        
         /// <summary>
