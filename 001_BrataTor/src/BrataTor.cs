@@ -95,7 +95,8 @@ namespace BrataTor
             }
 
             const string MutexName = "RaldaLia";
-            string currentUserAccount = WindowsIdentity.GetCurrent().Name.ToString();
+            string currentUserAccount;
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) currentUserAccount = identity.Name.ToString();
             currentUserAccount = currentUserAccount.Substring(currentUserAccount.LastIndexOf('\\') + 1);
             currentUserAccount += MutexName;
             bool first;
@@ -116,7 +117,7 @@ namespace BrataTor
             // closing.
             if (first && File.Exists(Program.PBX.CTIPath))
             {
-                Process.Start(new ProcessStartInfo(Program.PBX.CTIPath) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(Program.PBX.CTIPath) { UseShellExecute = true })?.Dispose();
             }
         }
 
