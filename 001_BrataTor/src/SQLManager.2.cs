@@ -190,6 +190,7 @@ namespace BrataTor
                         command.Parameters.Add("enabled", DbType.Boolean).Value = false;
                         command.ExecuteNonQuery();
                     }
+                    reader.Close();
                 }
             }
         }
@@ -229,6 +230,7 @@ namespace BrataTor
                 catch (Exception) { }
                 phonebooks.Add(phonebook);
             }
+            reader.Close();
 
             return phonebooks;
         }
@@ -309,6 +311,7 @@ namespace BrataTor
                 if (!pbxPhonebooksDict.ContainsKey(phonebookID)) invalidIDs.Add(phonebookID);
                 else markedIDs[phonebookID] = true;
             }
+            reader.Close();
 
             // This loop walks the filtered dictionary, so entries with a null or empty ID are left
             // out and a duplicate ID is stored once, with the later entry's name.
@@ -372,6 +375,7 @@ namespace BrataTor
                 String name = reader.GetValue(2) as String;
                 phonebooks.Add(new DatevContactBook(id, name));
             }
+            reader.Close();
 
             return phonebooks;
         }
@@ -391,6 +395,7 @@ namespace BrataTor
                 String name = reader.GetValue(2) as String;
                 phonebooks.Add(new PBXContactBook(id, name));
             }
+            reader.Close();
 
             return phonebooks;
         }
@@ -598,8 +603,8 @@ namespace BrataTor
                 command = connection.CreateCommand();
                 command.CommandText = @"SELECT * FROM contacts WHERE rowid = :rowid";
                 command.Parameters.Add("rowid", DbType.Int32).Value = contact.RowID;
-                // The reader is opened only to test whether the row exists.
-                if (command.ExecuteReader().Read())
+                // Only whether the row exists matters; ExecuteScalar closes its reader.
+                if (command.ExecuteScalar() != null)
                 {
                     // Without a phone system id there is nothing to modify remotely, so only the
                     // local row is refreshed.
@@ -755,6 +760,7 @@ namespace BrataTor
                 try { state = reader.GetInt32(0); }
                 catch (Exception) { }
             }
+            reader.Close();
 
             return state;
         }
@@ -845,6 +851,7 @@ namespace BrataTor
                     try { phonebook.LastSync = reader.GetDateTime(7); }
                     catch (Exception) { }
                 }
+                reader.Close();
 
                 // Count
                 command = connection.CreateCommand();
@@ -948,6 +955,7 @@ namespace BrataTor
                         }
                     }
                 }
+                reader.Close();
 
                 // New contacts from DATEV
                 {
