@@ -78,6 +78,17 @@ namespace Tests
             Program.SQL.SetPhonebook(row.RowID, true, "1");
             return row;
         }
+
+        /// <summary>
+        /// The DATEV persons holding only Anna Alt, synced once into PBX book "1": the Persons row.
+        /// </summary>
+        public SQLPhonebook SyncAnna()
+        {
+            WritePersons(new[] { "P1", "Anna Alt", "030 111", "anna@example.org", "Weg 1" });
+            SQLPhonebook row = EnablePersons();
+            Program.SyncPhonebook(row.RowID);
+            return row;
+        }
     }
 
     public class SyncTests
@@ -119,9 +130,7 @@ namespace Tests
         {
             using (SyncSetup setup = new SyncSetup())
             {
-                setup.WritePersons(new[] { "P1", "Anna Alt", "030 111", "anna@example.org", "Weg 1" });
-                SQLPhonebook row = setup.EnablePersons();
-                Program.SyncPhonebook(row.RowID);
+                SQLPhonebook row = setup.SyncAnna();
                 string id = setup.Server.GetContacts("1").Single()["id"];
 
                 setup.WritePersons(new[] { "P1", "Anna Alt", "030 111", "anna@example.org", "Weg 1" },
@@ -146,9 +155,7 @@ namespace Tests
         {
             using (SyncSetup setup = new SyncSetup())
             {
-                setup.WritePersons(new[] { "P1", "Anna Alt", "030 111", "anna@example.org", "Weg 1" });
-                SQLPhonebook row = setup.EnablePersons();
-                Program.SyncPhonebook(row.RowID);
+                SQLPhonebook row = setup.SyncAnna();
                 // Moved to the other book on the PBX, so book 1 no longer holds it.
                 setup.Server.ModifyContact(setup.Server.GetContacts("1").Single()["id"], new Dictionary<string, string> { { "phonebook_id", "2" } });
 
