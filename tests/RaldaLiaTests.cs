@@ -110,6 +110,11 @@ namespace Tests
                 RaldaLiaApp.SetExtension("201");
                 Assert.True(RaldaLiaApp.WaitFor(() => bl.CurTapiLineName == "Talrira 201", 5000));
 
+                // A popup disposed through IDisposable leaves the BL it shares with the main form.
+                app.Form.Invoke(new Action(() => ((IDisposable)new fmCallData(bl, new CallData(false))).Dispose()));
+                Assert.IsType<BuddyAdapter>(RaldaLiaApp.Active(bl.ClsIDBuddy));
+                Assert.True(bl.tapi.TapiOk);
+
                 object adapter = RaldaLiaApp.Active(bl.ClsIDBuddy);
                 app.Close();
                 Assert.NotSame(adapter, RaldaLiaApp.Active(bl.ClsIDBuddy));

@@ -160,7 +160,7 @@ namespace RaldaLia
 
         void IDisposable.Dispose()
         {
-            m_bl.Dispose();
+            // The BL is shared with the main form and the other popups; fmRaldaLia disposes it.
             m_bl = null;
             components.Dispose();
             base.Dispose();
