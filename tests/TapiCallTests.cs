@@ -93,7 +93,13 @@ namespace Tests
                 CallData cd = app.Ring("0401112244", "Hans Fremd");
                 TapiCall call = cd.TapiCallData;
 
-                app.Do(() => app.BL.TapiCall_Answer(call));
+                // The ringing call offers answer, not dial: the popup's answer button answers it.
+                app.Do(() =>
+                {
+                    Button answer = TapiCallApp.Find<Button>(cd.Form, "btnDial");
+                    Assert.True(answer.Visible && answer.Enabled);
+                    answer.PerformClick();
+                });
                 Assert.Equal(CallState.Connected, call.CallState);
                 Assert.True(RaldaLiaApp.WaitFor(() => app.Run(() => cd.DatevCallState == ENUM_CALLSTATE.eCSConnected)));
                 Assert.Equal(ENUM_CALLSTATE.eCSConnected, History(cd).CALLSTATE);

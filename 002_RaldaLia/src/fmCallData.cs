@@ -206,9 +206,9 @@ namespace RaldaLia
                 }
                 default:
                 {
-                    // The Dial button is shown only for incoming calls whose features allow dial
+                    // The Dial button is shown only for incoming calls whose features allow answer
                     // but not yet hold. Disabling it through btnDial_SetEnabled also hides it.
-                    btnDial_SetEnabled(callData.TapiCallData.Features.CanDial && (callData.DatevDirection == DatevCtiBuddyLib.ENUM_DIRECTION.eDirIncoming && !callData.TapiCallData.Features.CanHold));
+                    btnDial_SetEnabled(callData.TapiCallData.Features.CanAnswer && (callData.DatevDirection == DatevCtiBuddyLib.ENUM_DIRECTION.eDirIncoming && !callData.TapiCallData.Features.CanHold));
                     btnDrop_SetEnabled(callData.TapiCallData.Features.CanDrop && (callData.TapiCallData.CallState != JulMar.Atapi.CallState.Disconnected && callData.TapiCallData.CallState != JulMar.Atapi.CallState.Idle));
                     btnHold_SetEnabled(callData.TapiCallData.Features.CanHold || callData.TapiCallData.Features.CanUnhold);
                     break;

@@ -196,13 +196,14 @@ namespace JulMar.Atapi
         }
     }
 
-    /// <summary>What the call's state allows; the Dial button answers an offered call.</summary>
+    /// <summary>What the call's state allows.</summary>
     public class CallFeatures
     {
         private readonly CallState state;
         internal CallFeatures(CallState state) { this.state = state; }
         public bool CanAnswer { get { return state == CallState.Offering; } }
-        public bool CanDial { get { return state == CallState.Offering; } }
+        // No call here has a dial tone (TAPI's dialtone and dialing states), so none can be dialled on.
+        public bool CanDial { get { return false; } }
         public bool CanHold { get { return state == CallState.Connected; } }
         public bool CanUnhold { get { return state == CallState.OnHold; } }
         public bool CanDrop
