@@ -107,6 +107,7 @@ namespace RaldaLia
 			catch (Exception e)
 			{
 				Log.Error("Couldn't initialize BL, exception: {0}", e.ToString());
+				throw;
 			}
 			
 			// Pass main form object to m_bl.
