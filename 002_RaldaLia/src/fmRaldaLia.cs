@@ -916,7 +916,7 @@ namespace RaldaLia
 				}
 				catch (Exception e)
                 {
-					Log.Error("Exception: {}", e.ToString());
+					Log.Error("Exception: {0}", e.ToString());
 				}
 			};
 
