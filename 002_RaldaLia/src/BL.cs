@@ -335,7 +335,7 @@ namespace RaldaLia
             catch (Exception ex)
             {
                 call = null;
-                Console.WriteLine("Couldn't make call, exception: {0}", ex.ToString());
+                Log.Error("Couldn't make call, exception: {0}", ex.ToString());
             }
             return call;
         }
