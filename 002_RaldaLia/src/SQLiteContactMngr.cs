@@ -74,6 +74,9 @@ namespace RaldaLia {
                         + "Read Only=True;Cache Size=3000;FailIfMissing=True;");
                     conn.Open();
                 } catch (Exception ex) {
+                    if (conn != null) {
+                        conn.Dispose();
+                    }
                     conn = null;
                     MessageBox.Show(ex.Message, "SQLite error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
