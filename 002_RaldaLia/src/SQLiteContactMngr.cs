@@ -148,17 +148,19 @@ namespace RaldaLia {
                     return contactObj;
                 }
 
-                System.Data.SQLite.SQLiteCommand cmdContact = new System.Data.SQLite.SQLiteCommand(coreQuery + whereClause, conn);
-                if (!String.IsNullOrEmpty(whereClause)) {
-                    cmdContact.Parameters.AddWithValue("@phone1", phone);
-                    cmdContact.Parameters.AddWithValue("@phone2", phone);
-                    cmdContact.Parameters.AddWithValue("@phone3", phone);
-                    cmdContact.Parameters.AddWithValue("@phone4", phone);
-                    cmdContact.Parameters.AddWithValue("@phone5", phone);
-                    cmdContact.Parameters.AddWithValue("@phone6", phone);
-                    cmdContact.Parameters.AddWithValue("@phone7", phone);
+                // Disposing the command while its reader is open leaves it to the reader's close.
+                using (System.Data.SQLite.SQLiteCommand cmdContact = new System.Data.SQLite.SQLiteCommand(coreQuery + whereClause, conn)) {
+                    if (!String.IsNullOrEmpty(whereClause)) {
+                        cmdContact.Parameters.AddWithValue("@phone1", phone);
+                        cmdContact.Parameters.AddWithValue("@phone2", phone);
+                        cmdContact.Parameters.AddWithValue("@phone3", phone);
+                        cmdContact.Parameters.AddWithValue("@phone4", phone);
+                        cmdContact.Parameters.AddWithValue("@phone5", phone);
+                        cmdContact.Parameters.AddWithValue("@phone6", phone);
+                        cmdContact.Parameters.AddWithValue("@phone7", phone);
+                    }
+                    rdr = cmdContact.ExecuteReader();
                 }
-                rdr = cmdContact.ExecuteReader();
             }
             if (rdr != null) {
                 // Only the first matching row is used; with duplicate numbers, which contact wins
@@ -193,11 +195,12 @@ namespace RaldaLia {
                     return contactObj;
                 }
 
-                System.Data.SQLite.SQLiteCommand cmdContact = new System.Data.SQLite.SQLiteCommand(coreQuery + whereClause, conn);
-                if (!String.IsNullOrEmpty(whereClause)) {
-                    cmdContact.Parameters.AddWithValue("@datevID", datevID);
+                using (System.Data.SQLite.SQLiteCommand cmdContact = new System.Data.SQLite.SQLiteCommand(coreQuery + whereClause, conn)) {
+                    if (!String.IsNullOrEmpty(whereClause)) {
+                        cmdContact.Parameters.AddWithValue("@datevID", datevID);
+                    }
+                    rdr = cmdContact.ExecuteReader();
                 }
-                rdr = cmdContact.ExecuteReader();
             }
             if (rdr != null) {
                 if (rdr.Read()) {
