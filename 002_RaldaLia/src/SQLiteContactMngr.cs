@@ -429,6 +429,9 @@ namespace RaldaLia {
             if (!string.IsNullOrEmpty(this.fDATEV_PHONEBOOK_ID))
                 tmpSE.Append("(DATEV_PHONEBOOK_ID: " + this.fDATEV_PHONEBOOK_ID + ") ");
 
+            if (!string.IsNullOrEmpty(this.fPBX_EXTENSION))
+                tmpSE.Append("(PBX_EXTENSION: " + this.fPBX_EXTENSION + ") ");
+
             if (!string.IsNullOrEmpty(this.fPBX_PHONE))
                 tmpSE.Append("(PBX_PHONE " + this.fPBX_PHONE + ") ");
 
