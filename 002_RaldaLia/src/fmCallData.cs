@@ -1105,8 +1105,9 @@ namespace RaldaLia
             else
             {
                 Log.Information("Unregistered contact");
-                // With no match, SelectedIndex is normally -1, so the contact is treated as
-                // unregistered.
+                // With no match, the list of an earlier number's matches is emptied, so
+                // SelectedIndex is -1 and the contact is treated as unregistered.
+                lbClientsNames.DataSource = null;
                 cmbClientName_ContactChanged();
             }
             return isClientRegistered;
