@@ -99,7 +99,8 @@ namespace RaldaLia
             } catch (Exception ex)
             {
                 Log.Error("Exception: {0}", ex.ToString());
-                // exception caught here
+                // Logged, then passed on: no second popup is built for the call.
+                throw;
             }
 
             // Controls must exist before any of the steps below touch them.
