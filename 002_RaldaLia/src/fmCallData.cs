@@ -263,11 +263,11 @@ namespace RaldaLia
             else if (CallDir == DatevCtiBuddyLib.ENUM_DIRECTION.eDirUnknown)
             {
                 // For an unknown direction, the fields are blanked and the note editor is turned
-                // off.
-                btnDial_SetEnabled(false);
+                // off. Dial is turned off after the number is blanked, whose TextChanged shows it.
                 btnDrop_SetEnabled(false);
                 txtPhoneNumber.Text = "";
                 txtClientName.Text = "";
+                btnDial_SetEnabled(false);
                 txtCallNote.Enabled = false;
                 btnShowNote.Visible = false;  
             }
