@@ -817,6 +817,7 @@ namespace RaldaLia
                 GraphicsPath path = new GraphicsPath();
                 path.AddEllipse(delta, delta, pbAvatar_user.Width - delta * 2, pbAvatar_user.Height - delta * 2);
                 g.SetClip(path, CombineMode.Replace);
+                path.Dispose();
 
                 g.DrawImage(img, Dest, src, GraphicsUnit.Pixel);
 
