@@ -422,37 +422,37 @@ namespace RaldaLia
             Log.Information("Getting registered Pbx url");
             string url = string.Empty;
             // Settings are read from the current user's registry hive.
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(regKey_PBXSettings))
+            RegistryKey key = Registry.CurrentUser;
+            key = key.OpenSubKey(regKey_PBXSettings);
+            using (key)
+            if (key != null)
             {
-                if (key != null)
+                object str = key.GetValue("server");
+                string valuePath;
+                try
                 {
-                    object str = key.GetValue("server");
-                    string valuePath;
-                    try
-                    {
-                        // A missing value gives null, and the exception from ToString turns it into an
-                        // empty string.
-                        valuePath = str.ToString();
-                    }
-                    catch
-                    {
-                        valuePath = string.Empty;
-                    }
-                    if (string.IsNullOrWhiteSpace(valuePath))
-                        return url;
+                    // A missing value gives null, and the exception from ToString turns it into an
+                    // empty string.
+                    valuePath = str.ToString();
+                }
+                catch
+                {
+                    valuePath = string.Empty;
+                }
+                if (string.IsNullOrWhiteSpace(valuePath))
+                    return url;
 
-                    url = valuePath;
-                    // usehttp defaults to 1, so http is used unless it is set to another number; a
-                    // non-integer value makes the cast throw.
-                    str = key.GetValue("usehttp", 1);
-                    if ((int)str == 1)
-                    {
-                        url = "http://" + url;
-                    }
-                    else
-                    {
-                        url = "https://" + url;
-                    }
+                url = valuePath;
+                // usehttp defaults to 1, so http is used unless it is set to another number; a
+                // non-integer value makes the cast throw.
+                str = key.GetValue("usehttp", 1);
+                if ((int)str == 1)
+                {
+                    url = "http://" + url;
+                }
+                else
+                {
+                    url = "https://" + url;
                 }
             }
             return url;
@@ -465,58 +465,58 @@ namespace RaldaLia
             login =  string.Empty;
             pswd =  string.Empty;
 
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(regKey_PBXSettings))
+            RegistryKey key = Registry.CurrentUser;
+            key = key.OpenSubKey(regKey_PBXSettings);
+            using (key)
+            if (key != null)
             {
-                if (key != null)
+                object str = key.GetValue("server");
+                string valuePath;
+                try
+                { 
+                    valuePath  = str.ToString(); 
+                }
+                catch 
                 {
-                    object str = key.GetValue("server");
-                    string valuePath;
-                    try
-                    { 
-                        valuePath  = str.ToString(); 
-                    }
-                    catch 
-                    {
-                        valuePath = string.Empty;
-                    };
-                    // Login and password are read even when no server is set.
-                    if (!string.IsNullOrWhiteSpace(valuePath))
-                    {
-                        url = valuePath;
-                        str = key.GetValue("usehttp", 1);
-                        if ((int)str == 1)
-                            url = "http://" + url;
-                        else
-                            url = "https://" + url;
-                    }
+                    valuePath = string.Empty;
+                };
+                // Login and password are read even when no server is set.
+                if (!string.IsNullOrWhiteSpace(valuePath))
+                {
+                    url = valuePath;
+                    str = key.GetValue("usehttp", 1);
+                    if ((int)str == 1)
+                        url = "http://" + url;
+                    else
+                        url = "https://" + url;
+                }
 
-                    str = key.GetValue("user");
-                    try
-                    { 
-                        valuePath = str.ToString(); 
-                    }
-                    catch 
-                    {
-                        valuePath = string.Empty;
-                    }
-                    if (!string.IsNullOrWhiteSpace(valuePath))
-                    {
-                        login = valuePath;
-                    }
+                str = key.GetValue("user");
+                try
+                { 
+                    valuePath = str.ToString(); 
+                }
+                catch 
+                {
+                    valuePath = string.Empty;
+                }
+                if (!string.IsNullOrWhiteSpace(valuePath))
+                {
+                    login = valuePath;
+                }
 
-                    str = key.GetValue("pass");
-                    try
-                    { 
-                        valuePath = str.ToString(); 
-                    }
-                    catch 
-                    {
-                        valuePath = string.Empty;
-                    }
-                    if (!string.IsNullOrWhiteSpace(valuePath))
-                    {
-                        pswd = valuePath;
-                    }
+                str = key.GetValue("pass");
+                try
+                { 
+                    valuePath = str.ToString(); 
+                }
+                catch 
+                {
+                    valuePath = string.Empty;
+                }
+                if (!string.IsNullOrWhiteSpace(valuePath))
+                {
+                    pswd = valuePath;
                 }
             }
         }
