@@ -202,8 +202,6 @@ namespace JulMar.Atapi
         private readonly CallState state;
         internal CallFeatures(CallState state) { this.state = state; }
         public bool CanAnswer { get { return state == CallState.Offering; } }
-        // No call here has a dial tone (TAPI's dialtone and dialing states), so none can be dialled on.
-        public bool CanDial { get { return false; } }
         public bool CanHold { get { return state == CallState.Connected; } }
         public bool CanUnhold { get { return state == CallState.OnHold; } }
         public bool CanDrop
