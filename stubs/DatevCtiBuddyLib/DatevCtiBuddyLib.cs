@@ -1,6 +1,6 @@
 // Stand-in for DATEV's COM type library DatevCtiBuddyLib, which can't be had on this machine:
 // declarations of the call record, the control and history interfaces and the two enumerations,
-// with the members this program uses. IDatevCtiNotification lives in 002_RaldaLia/src/DatevCtiBuddyLib.
+// with the members this program uses. IDatevCtiNotification lives in RaldaLia/src/DatevCtiBuddyLib.
 using System;
 using System.Runtime.InteropServices;
 
