@@ -36,7 +36,7 @@ namespace BrataTor
             StringBuilder homePathBuffer = new StringBuilder(260);
             // The buffer holds 260 characters, the Windows path limit that SHGetSpecialFolderPath
             // writes into.
-            WinAPI.SHGetSpecialFolderPath(IntPtr.Zero, homePathBuffer, (int)WinAPI.ShellSpecialFolder.ApplicationData, false);
+            WinAPI.SHGetSpecialFolderPath(IntPtr.Zero, homePathBuffer, (int)WinAPI.CSIDL.APPDATA, false);
             homePathBuffer.Append("\\Talrira\\");
             // Path.GetDirectoryName of a path ending in a separator returns the path without it,
             // so this creates the Talrira folder itself.

@@ -9,8 +9,6 @@ public static class WinAPI
 {
     public enum CSIDL { APPDATA = 0x001a }
 
-    public enum ShellSpecialFolder { ApplicationData = 0x001a }
-
     /// <summary>
     /// Appends the folder with the given CSIDL number to the buffer. The CSIDL numbers equal
     /// Environment.SpecialFolder's values.

@@ -12,13 +12,12 @@ namespace RaldaLia {
     internal class SQLiteCallHistMngr : IDisposable {
         public const string DB_CallHist_FileName = "call_history.sqlite";
         private const int MAX_PATH = 260;
-        private const int CSIDL_APPDATA = 26;
         private const string DateFormat = "yyyy-MM-dd HH:mm:ss.fff";
         private System.Data.SQLite.SQLiteConnection conn;
 
         public SQLiteCallHistMngr() {
             StringBuilder tmpAppData = new StringBuilder(MAX_PATH);
-            WinAPI.SHGetSpecialFolderPath(IntPtr.Zero, tmpAppData, CSIDL_APPDATA, false);
+            WinAPI.SHGetSpecialFolderPath(IntPtr.Zero, tmpAppData, (int)WinAPI.CSIDL.APPDATA, false);
             String dbPath = tmpAppData + "\\Talrira\\DatevIntegration\\";
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(dbPath));
             String dbName = dbPath + DB_CallHist_FileName;

@@ -11,7 +11,6 @@ namespace RaldaLia {
     internal class SQLiteContactMngr : IDisposable {
         public const string DB_Contacts_FileName = "contact_sync.sqlite";
         private const int MAX_PATH = 260;
-        private const int CSIDL_APPDATA = 26;
         private System.Data.SQLite.SQLiteConnection conn;
         public System.Data.SQLite.SQLiteConnection Conn { get { return this.conn; } }
 
@@ -48,7 +47,7 @@ namespace RaldaLia {
                     StringBuilder tmpAppData = new StringBuilder(MAX_PATH);
                     // The roaming application data folder is written into the buffer; its size
                     // matches MAX_PATH.
-                    WinAPI.SHGetSpecialFolderPath(IntPtr.Zero, tmpAppData, CSIDL_APPDATA, false);
+                    WinAPI.SHGetSpecialFolderPath(IntPtr.Zero, tmpAppData, (int)WinAPI.CSIDL.APPDATA, false);
 
                     #region "Build Config File Path"
                     String configPath = tmpAppData + "\\Talrira\\";
