@@ -18,15 +18,15 @@ namespace RaldaLia
         /// </summary>
         internal void LoadContacts_Persons(bool doSort)
         {
-            string pSDDDataObjectForCurrentClient = "KontaktDetail";
-            string Guid = "Datev.Sdd.Contract.Browse.1.2";
-            string str = "Datev.DataEnvironment.Default";
+            string dataObjectName = "KontaktDetail";
+            string contractIdentifier = "Datev.Sdd.Contract.Browse.1.2";
+            string dataEnvironment = "Datev.DataEnvironment.Default";
 
             IRequestHelper requestHelper = Proxy.Instance.RequestHelper;
             IRequestHandler requestHandler = Proxy.Instance.RequestHandler;
             // Reads the KontaktDetail collection through the browse contract in the default data
             // environment.
-            Request request = requestHelper.CreateDataObjectCollectionAccessReadRequest(pSDDDataObjectForCurrentClient, Guid, str, "");
+            Request request = requestHelper.CreateDataObjectCollectionAccessReadRequest(dataObjectName, contractIdentifier, dataEnvironment, "");
 
             using (Response response = requestHandler.Execute(request))
             {
@@ -84,20 +84,19 @@ namespace RaldaLia
         }
 
         /// <summary>
-        /// Loads institutions with their phone numbers; same rules as for persons, but the
-        /// parameter order of the request differs.
+        /// Loads institutions with their phone numbers; same rules as for persons.
         /// </summary>
         internal void LoadContacts_Institutions(bool doSort)
         {
-            string pSDDDataObjectForCurrentClient = "Datev.Inst.Contract.1.0";
-            string Guid = "Datev.DataEnvironment.Default";
-            string str = "TELEFONIE";
+            string contractIdentifier = "Datev.Inst.Contract.1.0";
+            string dataEnvironment = "Datev.DataEnvironment.Default";
+            string dataObjectName = "TELEFONIE";
 
             IRequestHelper requestHelper = Proxy.Instance.RequestHelper;
             IRequestHandler requestHandler = Proxy.Instance.RequestHandler;
-            // Here the data object name TELEFONIE comes first and the institution contract second,
-            // unlike the person request.
-            Request request = requestHelper.CreateDataObjectCollectionAccessReadRequest(str, pSDDDataObjectForCurrentClient, Guid, string.Empty);
+            // Reads the TELEFONIE collection through the institution contract in the default data
+            // environment.
+            Request request = requestHelper.CreateDataObjectCollectionAccessReadRequest(dataObjectName, contractIdentifier, dataEnvironment, string.Empty);
 
             using (Response response = requestHandler.Execute(request))
             {
