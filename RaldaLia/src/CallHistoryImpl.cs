@@ -20,13 +20,13 @@ namespace RaldaLia
         /// </summary>
         internal void OnGetCallData(ref IDatevCtiData objCallData)
         {
-            var tmpSyncID = objCallData.CallID;
+            var callId = objCallData.CallID;
             // Blank or whitespace CallIDs are ignored and the object is returned unchanged.
-            if (string.IsNullOrWhiteSpace(tmpSyncID))
+            if (string.IsNullOrWhiteSpace(callId))
                 return;
             using (var mngr = new SQLiteCallHistMngr())
             {
-                var callHist = mngr.ReadCallHistObj(tmpSyncID);
+                var callHist = mngr.ReadCallHistObj(callId);
                 // When no history row matches, the caller gets its object back untouched rather
                 // than cleared.
                 if (callHist != null)

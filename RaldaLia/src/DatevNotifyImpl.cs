@@ -26,10 +26,10 @@ namespace RaldaLia
         internal void NewCall(DatevCallData objCallData)
         {
             object tmpObj = null;
-            UInt32 _fetched = 0;
+            UInt32 reserved = 0;
             // Looks up the suite's object under the class ID held by BL; a null result means the
             // suite is not running.
-            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref _fetched, out tmpObj);
+            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref reserved, out tmpObj);
             if (tmpObj == null) {
                 Log.Error("DATEV is not running");
             } else {
@@ -47,8 +47,8 @@ namespace RaldaLia
         internal void NewJournal(DatevCallData objCallData)
         {
             object tmpObj = null;
-            UInt32 _fetched = 0;
-            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref _fetched, out tmpObj);
+            UInt32 reserved = 0;
+            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref reserved, out tmpObj);
             // Journal and caller-change notifications show a blocking message box when the suite
             // is absent, while new-call and state-change notifications only log.
             if (tmpObj == null) {
@@ -70,8 +70,8 @@ namespace RaldaLia
         internal void CallStateChanged(DatevCallData objCallData)
         {
             object tmpObj = null;
-            UInt32 _fetched = 0;
-            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref _fetched, out tmpObj);
+            UInt32 reserved = 0;
+            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref reserved, out tmpObj);
             if (tmpObj == null) {
                 Log.Error("DATEV is not running");
             } else {
@@ -87,8 +87,8 @@ namespace RaldaLia
         internal void CallAdressatChanged(DatevCallData objCallData)
         {
             object tmpObj = null;
-            UInt32 _fetched = 0;
-            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref _fetched, out tmpObj);
+            UInt32 reserved = 0;
+            ROT.GetActiveObject(ref m_bl.ClsIDDATEV, ref reserved, out tmpObj);
             if (tmpObj == null) {
                 MessageBox.Show(
                     "Eine Voraussetzung für den WelnorioDatevIntegration ist nicht erfüllt.\nDer DATEV Arbeitsplatz pro muss gestartet sein\nund DATEV Telefonie Basis muss installiert sein.",

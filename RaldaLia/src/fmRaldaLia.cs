@@ -986,13 +986,13 @@ namespace RaldaLia
 		/// </summary>
 		public Bitmap imglCallDir_Get(int num)
 		{
-			IEnumerator lol = this.imglCallDir.Images.GetEnumerator();
-			lol.Reset();
+			IEnumerator enumerator = this.imglCallDir.Images.GetEnumerator();
+			enumerator.Reset();
 			for (int i = 0; i <= num; i++)
 			{
-				lol.MoveNext();
+				enumerator.MoveNext();
 			}
-			return (Bitmap)lol.Current;
+			return (Bitmap)enumerator.Current;
 		}
 
 		private void button1_Click(object sender, EventArgs e)
