@@ -96,7 +96,7 @@ namespace BrataTor
 
             const string MutexName = "RaldaLia";
             string currentUserAccount;
-            using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) currentUserAccount = identity.Name.ToString();
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) currentUserAccount = identity.Name;
             currentUserAccount = currentUserAccount.Substring(currentUserAccount.LastIndexOf('\\') + 1);
             currentUserAccount += MutexName;
             bool first;

@@ -85,6 +85,6 @@ namespace BrataTor
         /// a null field counts as "has a phone", so an un-normalized contact with no numbers still
         /// passes.
         /// </summary>
-        public bool HasPhones { get { return ((FaxNumber != "") || (BusinessPhoneNumber != "") || (OtherPhoneNumber != "") || (HomePhoneNumber != "")) ? true : false; } }
+        public bool HasPhones { get { return (FaxNumber != "") || (BusinessPhoneNumber != "") || (OtherPhoneNumber != "") || (HomePhoneNumber != ""); } }
     }
 }

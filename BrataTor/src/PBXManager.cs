@@ -83,9 +83,9 @@ namespace BrataTor
                 {
                     key = Registry.CurrentUser.CreateSubKey("Software\\Talrira\\CTIConnect\\Settings");
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
-                    Log.Error("couldn't create sub key, exception: {0}", exception2.ToString());
+                    Log.Error("couldn't create sub key, exception: {0}", exception.ToString());
                     return;
                 }
             }
@@ -123,9 +123,9 @@ namespace BrataTor
                 {
                     key = Registry.CurrentUser.CreateSubKey("Software\\Talrira\\CTIConnect\\Settings");
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
-                    Log.Error("couldn't create sub key: {0}", exception2.ToString());
+                    Log.Error("couldn't create sub key: {0}", exception.ToString());
                     return;
                 }
             }

@@ -97,7 +97,7 @@ namespace BrataTor
                 this.host = host;
                 // Only the UTF-8 bytes of the normalised host are encoded. For example, "ab"
                 // becomes "YWI=".
-                hostBase64 = System.Convert.ToBase64String(System.Text.UTF8Encoding.UTF8.GetBytes(host));
+                hostBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(host));
             }
 
             // The lock is released before InitTables, which takes the same lock itself. The log
@@ -843,7 +843,6 @@ namespace BrataTor
                     phonebook = new SQLPhonebook();
                     phonebook.RowID = reader.GetInt32(0);
                     phonebook.DatevID = reader.GetString(1);
-                    reader.GetFieldType(2);
                     phonebook.PbxID = reader.GetValue(2) as String;
                     phonebook.PbxHost = reader.GetValue(3) as String;
                     try { phonebook.Enabled = reader.GetBoolean(4); }
