@@ -382,8 +382,7 @@ namespace RaldaLia
                 IEnumerable<CallData> matches = TableCallData.Where(ActiveCallData => ActiveCallData.TapiCallID == tapiCallId);
                 if (matches.Count() > 0)
                 {
-                    CallData d = matches.First();
-                    return d;
+                    return matches.First();
                 }
                 return null;
             }
@@ -399,8 +398,7 @@ namespace RaldaLia
                 IEnumerable<CallData> matches = TableCallData.Where(ActiveCallData => ActiveCallData.DatevCallID == datevCallId);
                 if (matches.Count() > 0)
                 {
-                    CallData d = matches.First();
-                    return d;
+                    return matches.First();
                 }
                 return null;
             }
@@ -479,7 +477,7 @@ namespace RaldaLia
                 catch 
                 {
                     valuePath = string.Empty;
-                };
+                }
                 // Login and password are read even when no server is set.
                 if (!string.IsNullOrWhiteSpace(valuePath))
                 {
@@ -532,7 +530,7 @@ namespace RaldaLia
             {
                 SQLiteCallHist sqlCallHist = new SQLiteCallHist(cd);
                 hist.WriteCallHistObj(sqlCallHist);
-            };
+            }
         }
 
         /// <summary>

@@ -70,7 +70,7 @@ namespace RaldaLia
                             catch (System.Exception)
                             {
                                 continue;
-                            };
+                            }
                         }
 
                         Add(kontaktPerson);
@@ -134,7 +134,7 @@ namespace RaldaLia
                             catch (System.Exception)
                             {
                                 continue;
-                            };
+                            }
                         }
 
                         Add(item);

@@ -197,8 +197,6 @@ namespace RaldaLia
         /// </summary>
         public override string ToString()
         {
-            string result = String.Empty;
-
             System.Text.StringBuilder tmpToString = new System.Text.StringBuilder();
             tmpToString.Append("AdressatenId: " + this.strAdressatenId + "\n");
             tmpToString.Append("Adressatenname: " + this.strAdressatenname + "\n");
@@ -237,9 +235,7 @@ namespace RaldaLia
             tmpToString.Append("Note: " + this.strNote + "\n");
             tmpToString.Append("SyncID: " + this.strSyncID + "\n");
 
-            result = tmpToString.ToString();
-
-            return result;
+            return tmpToString.ToString();
         }
 
         /// <summary>
@@ -248,8 +244,6 @@ namespace RaldaLia
         /// </summary>
         public string ToStringEng()
         {
-            string result = String.Empty;
-
             System.Text.StringBuilder tmpToString = new System.Text.StringBuilder();
             if (!string.IsNullOrEmpty(strAdressatenId))
                 tmpToString.Append(" (ContactId: " + this.strAdressatenId + ")\n");
@@ -305,9 +299,7 @@ namespace RaldaLia
             if (!string.IsNullOrEmpty(strSyncID))
                 tmpToString.Append(" (SyncID: " + this.strSyncID + ")\n");
 
-            result = tmpToString.ToString();
-
-            return result;
+            return tmpToString.ToString();
         }
 
         /// <summary>

@@ -405,7 +405,6 @@ namespace RaldaLia {
         /// rowid could not be read.
         /// </summary>
         public override string ToString() {
-            string toStrResult = String.Empty;
             StringBuilder tmpSE = new StringBuilder(255);
 
             tmpSE.Append("(ROWID: " + this.fROWID.ToString() + ") ");
@@ -464,8 +463,7 @@ namespace RaldaLia {
             if (!string.IsNullOrEmpty(this.fPBX_ADDRESS))
                 tmpSE.Append("(PBX_ADDRESS: " + this.fPBX_ADDRESS + ") ");
 
-            toStrResult = tmpSE.ToString();
-            return toStrResult;
+            return tmpSE.ToString();
         }
     }//class
 }

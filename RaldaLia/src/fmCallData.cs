@@ -754,8 +754,7 @@ namespace RaldaLia
         {
             // The base URL and the phone number are trimmed and joined, for example "X " and "
             // 123" become "X/cticonnect/lua/avatar.lua?123". A null argument throws.
-            string result = pbx_url.Trim() + @"/cticonnect/lua/avatar.lua?" + clientPhone.Trim();
-            return result;
+            return pbx_url.Trim() + @"/cticonnect/lua/avatar.lua?" + clientPhone.Trim();
         }
 
         public System.Drawing.Image LoadAvatar(string img_url)
@@ -769,9 +768,7 @@ namespace RaldaLia
         {
             if (img == null)
                 return;
-            System.Drawing.Bitmap b = MakeAvatarImage(img);
-
-            pbAvatar_user.Image = b;
+            pbAvatar_user.Image = MakeAvatarImage(img);
         }
 
 
@@ -789,12 +786,12 @@ namespace RaldaLia
             if (r2 >= r1)
             {
                 r = r2;
-                src = new RectangleF((float)((img.Width - pbAvatar_user.Width / r) * 0.5f), 0, pbAvatar_user.Width / r, img.Height);
+                src = new RectangleF((img.Width - pbAvatar_user.Width / r) * 0.5f, 0, pbAvatar_user.Width / r, img.Height);
             }
             else
             {
                 r = r1;
-                src = new RectangleF(0, (float)((img.Height - pbAvatar_user.Height / r) * 0.5f), img.Width, pbAvatar_user.Height / r);
+                src = new RectangleF(0, (img.Height - pbAvatar_user.Height / r) * 0.5f, img.Width, pbAvatar_user.Height / r);
             }
             var Dest = new RectangleF(0, 0, pbAvatar_user.Width, pbAvatar_user.Height);
 
@@ -1086,11 +1083,11 @@ namespace RaldaLia
             // Numbers match only when the strings are exactly equal. A contact with two matching
             // entries appears twice in the list.
             var contactData = (from cont in m_bl.contactsList_Persons
-                               from phone in cont.kommunikationen.Cast<Kommunikation>()
+                               from phone in cont.kommunikationen
                                where phone.Telefonnummer == callData.DatevPhoneNumber
                                select cont)
                               .Concat(from cont in m_bl.contactsList_Institutions
-                                      from phone in cont.kommunikationen.Cast<Kommunikation>()
+                                      from phone in cont.kommunikationen
                                       where phone.Telefonnummer == callData.DatevPhoneNumber
                                       select cont)
                               .OrderBy((cont) => { return cont.Name; });
@@ -1122,7 +1119,7 @@ namespace RaldaLia
             try
             {
                 retVal = m_bl.GetAvatarURL_byDatevContact(DatevContactID);
-                Log.Information("Avatar url: {0}", retVal.ToString());
+                Log.Information("Avatar url: {0}", retVal);
             }
             catch (WebException)
             {

@@ -86,9 +86,8 @@ namespace RaldaLia
 			lblDedugCallStates.Enabled = false;
 			// The grid takes over the space of the hidden bottom button row, growing by 24 px.
 			gvActiveCalls.Height = gvActiveCalls.Height + btnDial.Height; 
-			// Adds the Bottom flag arithmetically. This equals a bitwise OR only because the
-			// designer anchor lacks Bottom: Top|Left|Right = 1+4+8 = 13, plus 2 gives 15.
-			gvActiveCalls.Anchor += (int)AnchorStyles.Bottom;
+			// The grid is anchored to the bottom too, so it grows with the window.
+			gvActiveCalls.Anchor |= AnchorStyles.Bottom;
 			notifyIcon.Visible = false;
 
 			context = System.Threading.SynchronizationContext.Current;
@@ -118,7 +117,7 @@ namespace RaldaLia
 			registryThread.IsBackground = true;
 			registryThread.Start();
 
-			m_bl.OnMakeNewOutgoingCall += OnMakeNewOutgoingCall; ;
+			m_bl.OnMakeNewOutgoingCall += OnMakeNewOutgoingCall;
 			m_bl.OnDialIncomingCall += OnDialIncomingCall;
 
 			m_bl.InitLines();
@@ -134,7 +133,7 @@ namespace RaldaLia
 		/// </summary>
 		void IDisposable.Dispose()
 		{
-			m_bl.OnMakeNewOutgoingCall -= OnMakeNewOutgoingCall; ;
+			m_bl.OnMakeNewOutgoingCall -= OnMakeNewOutgoingCall;
 			m_bl.OnDialIncomingCall -= OnDialIncomingCall;
 
 			m_bl.SetMainForm(null);
