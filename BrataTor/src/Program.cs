@@ -64,18 +64,18 @@ namespace BrataTor
                 {
                     try
                     {
-                        SQL.SetPhonebookState(item.RowID, 1);
+                        SQL.SetPhonebookState(item.RowID, (int)SQLPhonebookState.Updated);
                         Window.settingsBox.SyncStarted(item.RowID);
                         SyncPhonebook(item.RowID);
                         Window.settingsBox.SyncFinished(item.RowID);
-                        SQL.SetPhonebookState(item.RowID, 0);
+                        SQL.SetPhonebookState(item.RowID, (int)SQLPhonebookState.Disabled);
                     }
                     catch (Exception ex)
                     {
                         Log.Error("sync thread exception: {0}", ex.ToString());
                         Window.settingsBox.OnSyncStatusAsync(item.RowID, "err");
                         Window.settingsBox.SyncFinished(item.RowID);
-                        SQL.SetPhonebookState(item.RowID, 0);
+                        SQL.SetPhonebookState(item.RowID, (int)SQLPhonebookState.Disabled);
                     }
                 }
                 Thread.Sleep(1000);

@@ -68,7 +68,7 @@ namespace BrataTor
             {
                 SQLiteCommand command = connection.CreateCommand();
                 command.CommandText = @"UPDATE phonebooks SET state = :state";
-                command.Parameters.Add("state", DbType.Int32).Value = 0;
+                command.Parameters.Add("state", DbType.Int32).Value = (int)SQLPhonebookState.Disabled;
                 command.ExecuteNonQuery();
             }
             catch (Exception exception)

@@ -270,9 +270,9 @@ namespace RaldaLia
             {
                 // Only the two known source names are kept, through the record's own setters; any
                 // other value clears the source.
-                if (value == "DATEV_Adressaten")
+                if (value == DatevCallData.DataSourceAdressaten)
                     SetDataSourceAdressaten();
-                else if (value == "DATEV_Institutionen")
+                else if (value == DatevCallData.DataSourceInstitutionen)
                     SetDataSourceInstitutionen();
                 else
                     datevCallData.DataSource = String.Empty;

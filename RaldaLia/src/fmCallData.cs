@@ -997,11 +997,11 @@ namespace RaldaLia
                     // ContactType 'P' is a person. Every other type is stored as an institution.
                     if (d_contactData.ContactType == 'P')
                     {
-                        callData.DatevDataSource = "DATEV_Adressaten";
+                        callData.DatevDataSource = DatevCallData.DataSourceAdressaten;
                     }
                     else
                     {
-                        callData.DatevDataSource = "DATEV_Institutionen";
+                        callData.DatevDataSource = DatevCallData.DataSourceInstitutionen;
                     }
 
                     // isDatevCallEventsStarted decides whether the software is told about a
