@@ -166,7 +166,7 @@ namespace RaldaLia
 			System.Threading.ThreadStart uiUpdate = delegate ()
 			{
 				RegistryKey config = Registry.CurrentUser;
-				config = config.OpenSubKey("SOFTWARE\\Talrira\\CTIConnect\\Settings\\");
+				config = config.OpenSubKey(BL.regKey_PBXSettings);
 
 				if (config != null)
 				{
@@ -718,19 +718,13 @@ namespace RaldaLia
 			// Call in main thread:
 			System.Threading.ThreadStart uiUpdate = delegate ()
 			{
-				string CallerName = string.Empty;
-				string CallerId   = string.Empty;
 				string callDir = string.Empty;
 				switch (e.Call.CallOrigin)
 				{
 					case CallOrigins.Outbound:
-						CallerName = e.Call.CalledName;
-						CallerId   = e.Call.CalledId;
 						callDir    = "Out";
 						break;
 					case CallOrigins.Inbound:
-						CallerName = e.Call.CallerName;
-						CallerId   = e.Call.CallerId;
 						callDir = "In";
 						break;
 					default:
