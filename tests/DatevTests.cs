@@ -14,13 +14,15 @@ namespace Tests
     public class DatevSpy : IDisposable
     {
         readonly StringWriter output = new StringWriter();
+        readonly TextWriter writer;
         readonly TextWriter oldOut = Console.Out;
 
-        public DatevSpy() { Console.SetOut(TextWriter.Synchronized(output)); }
+        public DatevSpy() { Console.SetOut(writer = TextWriter.Synchronized(output)); }
 
         public bool Has(string name, string callId, ENUM_CALLSTATE state)
         {
-            return output.ToString().Split('\n').Any(l => l.StartsWith("DATEV: " + name + " CallID=" + callId + " ") && l.Contains(" State=" + state + " "));
+            // The synchronized writer locks itself while it writes; the text is read under that lock.
+            lock (writer) return output.ToString().Split('\n').Any(l => l.StartsWith("DATEV: " + name + " CallID=" + callId + " ") && l.Contains(" State=" + state + " "));
         }
 
         public void Dispose() { Console.SetOut(oldOut); }
