@@ -23,6 +23,7 @@ namespace Tests
         public fmRaldaLia Form;
         public BL BL;
         private readonly Thread ui;
+        private bool closed;
 
         public RaldaLiaApp(string extension)
         {
@@ -70,6 +71,9 @@ namespace Tests
         /// <summary>Closes the main form as the tray's "Exit" does.</summary>
         public void Close()
         {
+            // Once only: a second Invoke, posted while the closing UI thread ends its loop, would wait forever.
+            if (closed) return;
+            closed = true;
             // The registry poll runs for the life of the process; the test host outlives the form.
             ((Thread)typeof(fmRaldaLia).GetField("registryThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form)).Abort();
             // Popups still open are closed while their BL lives, as a user would before Exit.
