@@ -27,6 +27,10 @@ namespace Tests
 
         public RaldaLiaApp(string extension)
         {
+            // The tests play the far end themselves, so the TAPI stand-in's console gets no input.
+            // Reading the test host's own input stops the whole run when that is a terminal the
+            // run sits in the background of.
+            Console.SetIn(System.IO.TextReader.Null);
             Environment.SetEnvironmentVariable("TAPI_LINES", "Talrira 201;Talrira 202");
             SetExtension(extension);
             new BrataTor.SQLManager();
