@@ -87,7 +87,8 @@ namespace Tests
                 Thread main = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
                 main.SetApartmentState(ApartmentState.STA);
                 main.Start();
-                for (int i = 0; i < 300 && main.IsAlive && (Program.Window == null || !Program.Window.IsHandleCreated); i++) Thread.Sleep(100);
+                // Loaded: the window's OnLoad takes it out of the taskbar, which makes its handle anew.
+                for (int i = 0; i < 300 && main.IsAlive && (Program.Window == null || Program.Window.ShowInTaskbar || !Program.Window.IsHandleCreated); i++) Thread.Sleep(100);
                 Assert.True(main.IsAlive, "Main returned at start");
 
                 Assert.True(File.Exists(Path.Combine(setup.AppData, "Talrira", "DatevIntegration", "contact_sync.sqlite")));
